@@ -4,6 +4,7 @@ using Akka.Event;
 using Petabridge.Cmd.Common;
 using Petabridge.Cmd.Common.Client;
 using Petabridge.Cmd.Common.Util;
+using Petabridge.Cmd.Host.Default;
 
 namespace Petabridge.Cmd.Host;
 
@@ -67,11 +68,12 @@ internal sealed class AkkaCmdController : ReceiveActor
                     _replyActor.Tell(new ErroredCommandResponse(
                         $"Fatal exception occurred while trying to process: [{obj.Module} {obj.Name}]." +
                         Environment.NewLine +
-                        "Exception:" + ex.Message, true));
+                        "Exception:" + ex.Message, true).WithSessionId((obj as InvokeCommand)?.SessionId ?? 0));
                 }
             else
                 _replyActor.Tell(
-                    new ErroredCommandResponse($"Error: Unrecognized command [{obj.Module} {obj.Name}].", true));
+                    new ErroredCommandResponse($"Error: Unrecognized command [{obj.Module} {obj.Name}].", true)
+                    .WithSessionId((obj as InvokeCommand)?.SessionId ?? 0));
         }, null);
 
         Receive<CommandResponse>(rsp => { _replyActor.Tell(rsp); }, null);

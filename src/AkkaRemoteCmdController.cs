@@ -8,6 +8,7 @@ using Akka.Configuration;
 using Akka.IO;
 using Petabridge.Cmd.Common.Client;
 using Petabridge.Cmd.Common.Util;
+using Petabridge.Cmd.Host.Default;
 using Petabridge.Cmd.Host.Default.Connectivity;
 using Petabridge.Cmd.Serialization;
 using Petabridge.Cmd.Host.Default.Logging;
@@ -138,7 +139,7 @@ namespace Petabridge.Cmd.Host
             _connection.Tell(new Tcp.Register(Self));
 
             // The processor is a child, so it is stopped together with this controller.
-            _commandProcessor = Context.ActorOf(Props.Create(() => new AkkaCmdController(Self, _palettes)), "handler");
+            _commandProcessor = Context.ActorOf(Props.Create(() => new AkkaCmdController(Self, _palettes, false)), "handler");
 
             // Asks for palettes at once so the client receives them without asking.
             _commandProcessor.Tell(PbmClientProtocol.RequestPalettes.Instance);

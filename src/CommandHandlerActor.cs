@@ -58,6 +58,17 @@ namespace Petabridge.Cmd.Host
             handler(command, definition.ExtractArgs(command));
         }
 
+        /// <summary>
+        /// A command that no Process handler takes gets the validator's answer instead of silence.
+        /// </summary>
+        protected override void Unhandled(object message)
+        {
+            if (message is Command command)
+                ExecuteCommand(command, DoNothing);
+            else
+                base.Unhandled(message);
+        }
+
         protected void Process(string commandName, Action<Command> handler)
         {
             // Each Process call adds a receive filtered by exact, case-sensitive command name;

@@ -1,6 +1,7 @@
 using Akka.Actor;
 using Akka.Event;
 using Petabridge.Cmd.Common.Util;
+using Petabridge.Cmd.Host.Default;
 
 namespace Petabridge.Cmd.Host
 {

@@ -114,6 +114,10 @@ namespace Petabridge.Cmd.Host
                     // Palettes load while _started is still 0; once the flag is set,
                     // RegisterCommandPalette rejects all callers.
                     LoadDefaultPalettes();
+                    if (Settings.LogPalettes)
+                        foreach (var handler in Commands.Values)
+                            _pbmLog.Info("Registered command palette [{0}]: {1}", handler.Palette.ModuleName,
+                                string.Join(", ", handler.Palette.Commands.Keys));
                     // Not awaited: the endpoint is resolved in the background and BoundEndpoint
                     // retries if this fails.
                     AttemptToSetEndpoint();

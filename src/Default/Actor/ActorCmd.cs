@@ -75,8 +75,7 @@ namespace Petabridge.Cmd.Host.Default.Actor
                         "The ActorPath, i.e. `/user/foo`, to query. Can also be a remote ActorPath such as `akka.tcp://MySys@localhost:12030/user/foo`.");
             }).WithArgument(builder =>
             {
-                // Parsed with int.Parse, so a non-numeric value throws inside the handler rather
-                // than producing an error response.
+                // A non-numeric value is answered with an error response.
                 builder.WithName("timeout")
                     .WithSwitch("-t")
                     .WithSwitch("-T")

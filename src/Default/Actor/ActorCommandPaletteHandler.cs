@@ -53,9 +53,8 @@ namespace Petabridge.Cmd.Host.Default.Actor
                     // A string that does not parse as a full ActorPath is treated as relative to
                     // /user, so "/user/foo", "user/foo" and "foo" all map to .../user/foo.
                     startingPath = startingPath.TrimStart('/');
-                    // This is a plain prefix test, so a name such as "users" also has its first
-                    // four characters removed.
-                    if (startingPath.StartsWith("user"))
+                    // Only a whole first element "user" is removed, so "users" maps to .../user/users.
+                    if (startingPath == "user" || startingPath.StartsWith("user/"))
                         startingPath = startingPath.Remove(0, 4).TrimStart('/');
                     
                     path = ActorTracer.DefaultRootActorPath(Context.System, false) / startingPath;
@@ -180,8 +179,8 @@ namespace Petabridge.Cmd.Host.Default.Actor
             Process(ActorCmd.PingActorDef.Name, (command, arguments) =>
             {
                 var path = arguments.ArgumentValues("path").Single();
-                var timeout = TimeSpan.FromMilliseconds(
-                    arguments.ArgumentValues("timeout").Any() ? int.Parse(arguments.ArgumentValues("timeout").First()) : 100);
+                if (!TryGetTimeout(arguments, 100, out var timeout))
+                    return;
 
                 var msg = new ActorCmdMsgs.PingActor(path, timeout);
                 PingHandler.Forward(msg);
@@ -190,14 +189,26 @@ namespace Petabridge.Cmd.Host.Default.Actor
             Process(ActorCmd.StopActorDef.Name, (command, arguments) =>
             {
                 var path = arguments.ArgumentValues("path").Single();
-                var timeout = TimeSpan.FromMilliseconds(
-                    arguments.ArgumentValues("timeout").Any()
-                        ? int.Parse(arguments.ArgumentValues("timeout").First())
-                        : 2000);
+                if (!TryGetTimeout(arguments, 2000, out var timeout))
+                    return;
 
                 var msg = new ActorCmdMsgs.StopActor(path, timeout);
                 PingHandler.Forward(msg);
             });
+        }
+
+        /// <summary>
+        /// Reads the `timeout` argument in milliseconds; a value that does not parse is answered
+        /// with an error, as `actor hierarchy` does for its numbers.
+        /// </summary>
+        private bool TryGetTimeout(ParsedArguments arguments, int defaultMs, out TimeSpan timeout)
+        {
+            var value = arguments.ArgumentValues("timeout").FirstOrDefault();
+            var parsed = int.TryParse(value ?? defaultMs.ToString(), out var ms);
+            timeout = TimeSpan.FromMilliseconds(ms);
+            if (!parsed)
+                Sender.Tell(new ErroredCommandResponse($"Couldn't parse `timeout` value: [{value}]. Must be an integer number of milliseconds."));
+            return parsed;
         }
     }
 

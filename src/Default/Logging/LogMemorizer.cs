@@ -66,7 +66,7 @@ namespace Petabridge.Cmd.Host.Default.Logging
             // no-match reply.
             var numberToPeek = Math.Min(peekUpTo.Count, p.Count);
 
-            if (numberToPeek == 0)
+            if (numberToPeek <= 0)
             {
                 Sender.Tell(LogCmdMsgs.NoMatchingLogs);
                 return; // nothing can be returned
@@ -75,7 +75,7 @@ namespace Petabridge.Cmd.Host.Default.Logging
             // send back all but the last message as non-final. This is to ensure correct status behavior.
             for (var i = 0; i < numberToPeek - 1; i++)
             {
-                Sender.Tell(new Response(peekUpTo[i].ToString()));
+                Sender.Tell(new Response(peekUpTo[i].ToString(), final: false));
             }
 
             // send back the last message as final

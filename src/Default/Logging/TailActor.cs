@@ -47,6 +47,8 @@ namespace Petabridge.Cmd.Host.Default.Logging
                 Become(Streaming);
             });
             Receive<Terminated>(t => CleanupSubscriber(t.ActorRef));
+            // Nothing to cancel, but cancel always completes.
+            Receive<LogCmdMsgs.CancelTail>(c => Sender.Tell(Response.Empty));
         }
 
         public void Streaming()
@@ -61,7 +63,7 @@ namespace Petabridge.Cmd.Host.Default.Logging
                     {
                         // Wrapped in NoLogEnvelope, presumably so streamed log lines are not
                         // logged again themselves.
-                        kvp.Key.Tell(new NoLogEnvelope<Response>(new Response(l.ToString())));
+                        kvp.Key.Tell(new NoLogEnvelope<Response>(new Response(l.ToString(), false)));
                     }
                 }
             });

@@ -10,7 +10,7 @@ if (args.Length > 0)
 if (args.Length > 1)
     options.Port = int.Parse(args[1]);
 
-var host = Host.CreateDefaultBuilder(args)
+var host = Host.CreateDefaultBuilder()
     .ConfigureServices(services => services.AddAkka("example", (builder, _) =>
         builder.AddPetabridgeCmd(options, cmd =>
         {

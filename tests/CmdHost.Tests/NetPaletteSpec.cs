@@ -18,18 +18,23 @@ namespace CmdHost.Tests
         }
 
         [Fact]
-        public async Task Clients_lists_each_client_and_drop_all_clients_disconnects_them()
+        public async Task Clients_lists_each_client_until_it_disconnects_and_drop_all_clients_disconnects_them()
         {
             Cmd.Start();
             using var tcp = Connect();
             tcp.Receive();
+            var leaving = Connect();
+            leaving.Receive();
             var client = await Cmd.StartLocalClient();
 
             var clients = await RunLocal(Line("net clients"), client);
-            Assert.Equal(3, clients.Count);
-            Assert.Contains(clients, c => c.Msg.EndsWith("| Remote"));
+            Assert.Equal(4, clients.Count);
+            Assert.Equal(2, clients.Count(c => c.Msg.EndsWith("| Remote")));
             Assert.Contains(clients, c => c.Msg.EndsWith("| Local"));
-            Assert.Equal("Total: 2", clients[2].Msg);
+            Assert.Equal("Total: 3", clients[3].Msg);
+
+            leaving.Dispose();
+            await AwaitAssertAsync(async () => Assert.Equal("Total: 2", (await RunLocal(Line("net clients"), client))[^1].Msg));
 
             await RunLocal(Line("net drop-all-clients"), client);
             Assert.Null(tcp.Receive());

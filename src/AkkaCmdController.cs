@@ -51,8 +51,9 @@ internal sealed class AkkaCmdController : ReceiveActor
                         case InvokeCommand invokeCommand:
                             // Each session gets its own sequencer so commands from one session
                             // reach the palette handler in order, while other sessions proceed
-                            // independently.
-                            CreateOrGetSessionActor(invokeCommand.SessionId, c).Tell(invokeCommand);
+                            // independently. The command's palette actor goes as the sender, so
+                            // one session can run commands of several modules.
+                            CreateOrGetSessionActor(invokeCommand.SessionId, c).Tell(invokeCommand, c);
                             _log.Debug("Routing command [{0}] to session [{1}]",
                                 invokeCommand.Command, invokeCommand.SessionId);
                             break;

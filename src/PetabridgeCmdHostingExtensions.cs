@@ -48,16 +48,16 @@ namespace Petabridge.Cmd.Host
             {
                 if (!string.IsNullOrEmpty(options.Host))
                 {
-                    // Appended HOCON is layered after existing settings, so these values override
-                    // the defaults read later by PetabridgeCmdSettings.
-                    builder.AddHocon("petabridge.cmd.host=" + options.Host, HoconAddMode.Append);
+                    // Prepended HOCON takes precedence over existing settings, so these values
+                    // override them and the defaults read later by PetabridgeCmdSettings.
+                    builder.AddHocon("petabridge.cmd.host=" + options.Host, HoconAddMode.Prepend);
                 }
 
                 // A null port means the configured or default port is kept; only an explicit value
                 // is written.
                 if (options.Port != null)
                 {
-                    builder.AddHocon($"petabridge.cmd.port={options.Port}", HoconAddMode.Append);
+                    builder.AddHocon($"petabridge.cmd.port={options.Port}", HoconAddMode.Prepend);
                 }
             }
 

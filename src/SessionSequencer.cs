@@ -69,7 +69,8 @@ namespace Petabridge.Cmd.Host
                 if (_log.IsDebugEnabled)
                     _log.Debug("Processing command [{0}] for SessionId [{1}]", c, _sessionId);
 
-                _commandActor.Tell(c);
+                // The controller sends each command with its module's palette actor as the sender.
+                Sender.Tell(c);
             });
         }
 

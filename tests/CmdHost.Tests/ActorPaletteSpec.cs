@@ -1,3 +1,4 @@
+using System.Diagnostics;
 using Akka.Actor;
 using Akka.TestKit.TestActors;
 using Petabridge.Cmd.Host;
@@ -19,6 +20,13 @@ namespace CmdHost.Tests
 
             var users = await RunLocal(Line("actor hierarchy", ("-s", "users"), ("-d", "0")));
             Assert.Equal("/users", users[0].Msg);
+
+            // The root tracer counts its child tracers, so it ends one wait after the last of them, not two.
+            for (var i = 0; i < 5; i++)
+                Sys.ActorOf(Props.Create<BlackHoleActor>(), "idle-" + i);
+            var watch = Stopwatch.StartNew();
+            await RunLocal(Line("actor hierarchy", ("-e", null), ("-d", "1"), ("-t", "200")));
+            Assert.InRange(watch.ElapsedMilliseconds, 0, 4000);
 
             Assert.IsType<ErroredCommandResponse>(Assert.Single(await RunLocal(Line("actor hierarchy", ("-d", "-1")))));
             Assert.IsType<ErroredCommandResponse>(Assert.Single(await RunLocal(Line("actor hierarchy", ("-t", "0")))));

@@ -14,7 +14,8 @@ namespace CmdHost.Tests
         {
             using var host = new HostBuilder()
                 .ConfigureServices(services => services.AddAkka("hosted", (builder, _) =>
-                    builder.AddPetabridgeCmd(new PetabridgeCmdOptions { Host = "127.0.0.1", Port = 0 },
+                    builder.AddHocon("petabridge.cmd { host = 0.0.0.0, port = 9110 }", HoconAddMode.Append)
+                        .AddPetabridgeCmd(new PetabridgeCmdOptions { Host = "127.0.0.1", Port = 0 },
                         cmd => cmd.RegisterCommandPalette(new EchoPaletteHandler("echo")))))
                 .Build();
             await host.StartAsync();

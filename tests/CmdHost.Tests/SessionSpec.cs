@@ -22,6 +22,11 @@ namespace CmdHost.Tests
             Assert.Equal(new[] { false, true }, responses.Select(r => r.Final));
             Assert.Equal("Total: 1", responses[1].Msg);
 
+            // A session whose tail still streams can run a command of another module.
+            client.Send(new InvokeCommand(Line("log tail", ("-l", "error")), 9));
+            client.Send(new InvokeCommand(Line("net uptime"), 9));
+            Assert.StartsWith("Up for", client.ReceiveUntilFinal()[^1].Msg);
+
             client.Send(new InvokeCommand(Line("nope run"), 8));
             var error = Assert.IsType<ErroredCommandResponse>(client.Receive());
             Assert.True(error.Final);

@@ -234,6 +234,8 @@ namespace Petabridge.Cmd.Host.Default.Actor
                             // notify the child actor with a special message type to tell it
                             // to start tracing from its own root
                             actorOfAMaxTraversalCounter.Tell(RootTrace.Instance);
+                            // counted here and paired with the child's CompletedTrace decrement
+                            _pendingOperations++;
 
                             // we add this little bit of provisioning to make sure that we don't hit the root
                             // of our actor tree too early; helps us wait for the max time we're going to

@@ -71,7 +71,7 @@ namespace Petabridge.Cmd.Host.Default.Actor
         private int _pendingOperations = 0;
 
         public ActorTracer(ActorGraphNode parent, ActorPath currentRoot, int maxDepth, IActorRef notifier,
-            bool canIncreaseTime, TimeSpan minTraversalTimeMs, int currentDepth = 0)
+            bool canIncreaseTime, TimeSpan minTraversalTime, int currentDepth = 0)
         {
             // Any negative depth falls back to DefaultDepth, so -1 means a depth of 2.
             _maxDepth = maxDepth >= 0 ? maxDepth : DefaultDepth;
@@ -82,7 +82,7 @@ namespace Petabridge.Cmd.Host.Default.Actor
             _canIncreaseTime = canIncreaseTime;
             _notifier = notifier;
 
-            MinTraversalTime = minTraversalTimeMs;
+            MinTraversalTime = minTraversalTime;
 
             // initially starts with the min traversal time
             TraversalTime = MinTraversalTime;
@@ -227,13 +227,13 @@ namespace Petabridge.Cmd.Host.Default.Actor
                         if (currentDepth == 0)
                         {
                             // root-level children get their own tracer
-                            var actorOfAMaxTraversalCounter = Context.ActorOf(
+                            var childTracer = Context.ActorOf(
                                 Props.Create(() => new ActorTracer(childNode, identity.Subject.Path, _maxDepth, Self, true,
                                         MinTraversalTime, currentDepth + 1)));
 
                             // notify the child actor with a special message type to tell it
                             // to start tracing from its own root
-                            actorOfAMaxTraversalCounter.Tell(RootTrace.Instance);
+                            childTracer.Tell(RootTrace.Instance);
                             // counted here and paired with the child's CompletedTrace decrement
                             _pendingOperations++;
 

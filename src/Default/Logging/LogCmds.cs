@@ -183,7 +183,8 @@ namespace Petabridge.Cmd.Host.Default.Logging
             // One memorizer per registration, keeping up to "logging.max-memorized-logs" entries
             // (50 by default).
             LogMemorizer = plugin.Sys.ActorOf(Props.Create(() =>
-                    new LogMemorizer(plugin.Settings.Config.GetInt("logging.max-memorized-logs", 50))),
+                    new LogMemorizer(plugin.Settings.Config.GetInt("logging.max-memorized-logs",
+                        Logging.LogMemorizer.DefaultMaxNumberOfMemorizedLogs))),
                 "petabridge.cmd-log-memorizer");
         }
     }

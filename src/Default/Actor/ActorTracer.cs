@@ -41,7 +41,7 @@ namespace Petabridge.Cmd.Host.Default.Actor
         public const int DefaultDepth = 2;
 
         /// <summary>
-        /// Not read by the code shown; the values shrink as the key grows, from 10 seconds at key 0
+        /// Not read by the command host; the values shrink as the key grows, from 10 seconds at key 0
         /// down to half a second at key 3.
         /// </summary>
         public static readonly Dictionary<int, TimeSpan> TraversalTimes = new Dictionary<int, TimeSpan>
@@ -344,7 +344,7 @@ namespace Petabridge.Cmd.Host.Default.Actor
         }
 
         /// <summary>
-        /// Sent by child tracers to the notifier; the handlers shown accept it without acting on
+        /// Sent by child tracers to the notifier; the tracer's handlers accept it without acting on
         /// it.
         /// </summary>
         private class IncreaseTime : INoSerializationVerificationNeeded

@@ -3,7 +3,7 @@ using Akka.Actor;
 namespace Petabridge.Cmd.Host.Default.Connectivity
 {
     /// <summary>
-    /// Messages applicable to <see cref="ConnectivityConfig"/> and <see cref="ConnectivityCmdActor"/>
+    /// Messages applicable to <see cref="ConnectivityCmd"/> and <see cref="ConnectivityHandlerActor"/>
     /// </summary>
     internal static class ConnectivityCmdMsgs
     {

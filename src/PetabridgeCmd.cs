@@ -147,12 +147,9 @@ namespace Petabridge.Cmd.Host
         private void LoadDefaultPalettes()
         {
             // all of the custom Petabridge commands come bundled here.
-            var logging = new LogCommandHandler();
-            this.RegisterCommandPalette(logging);
-            var connectivity = new ConnectivityCommandHandler();
-            RegisterCommandPalette(connectivity);
-            var actor = new ActorCommandPaletteHandler();
-            RegisterCommandPalette(actor);
+            RegisterCommandPalette(new LogCommandHandler());
+            RegisterCommandPalette(new ConnectivityCommandHandler());
+            RegisterCommandPalette(new ActorCommandPaletteHandler());
         }
 
         public bool RegisterCommandPalette(CommandPaletteHandler handler)

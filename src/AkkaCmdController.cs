@@ -44,7 +44,7 @@ internal sealed class AkkaCmdController : ReceiveActor
             if (_palettes.ContainsKey(obj.Module))
                 try
                 {
-                    var c = CreateOrGetPaletteActor(obj.Module);
+                    var paletteActor = CreateOrGetPaletteActor(obj.Module);
 
                     switch (obj)
                     {
@@ -53,12 +53,12 @@ internal sealed class AkkaCmdController : ReceiveActor
                             // reach the palette handler in order, while other sessions proceed
                             // independently. The command's palette actor goes as the sender, so
                             // one session can run commands of several modules.
-                            CreateOrGetSessionActor(invokeCommand.SessionId, c).Tell(invokeCommand, c);
+                            CreateOrGetSessionActor(invokeCommand.SessionId, paletteActor).Tell(invokeCommand, paletteActor);
                             _log.Debug("Routing command [{0}] to session [{1}]",
                                 invokeCommand.Command, invokeCommand.SessionId);
                             break;
                         default:
-                            c.Tell(obj);
+                            paletteActor.Tell(obj);
                             break;
                     }
                 }
